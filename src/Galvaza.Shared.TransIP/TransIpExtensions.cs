@@ -26,7 +26,7 @@ public static class TransIpExtensions
             throw new InvalidOperationException("TransIP token is missing or empty.");
         }
 
-        httpClient.BaseAddress ??= new Uri("https://api.transip.nl/v6/");
+        httpClient.BaseAddress ??= TransIpApiClient.DefaultBaseAddress;
         httpClient.DefaultRequestHeaders.Authorization =
             new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", jwtToken);
 

@@ -7,7 +7,7 @@ namespace Galvaza.Shared.TransIP;
 /// </summary>
 public static class TransIpApiClient
 {
-    private static readonly Uri DefaultBaseAddress = new("https://api.transip.nl/v6/");
+    internal static Uri DefaultBaseAddress => new(Environment.GetEnvironmentVariable("TRANSIP_API_URL") ?? "https://api.transip.nl/v6/");
 
     public static HttpClient CreateHttpClient(string jwtToken)
     {

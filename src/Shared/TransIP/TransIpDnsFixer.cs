@@ -49,7 +49,7 @@ public static class TransIpDnsFixer
                 results.Add(new DnsFixResult(
                     DomainName: domain.Name,
                     Changed: false,
-                    Actions: [$"Error: {ex.Message}"]));
+                    ActionLogs: [$"Error: {ex.Message}"]));
             }
         }
 
