@@ -38,17 +38,7 @@ public sealed class GeneratorTests(StubApiFixture fixture) : IDisposable
 
         var fixedBravo = await client.FixTransIpDnsAsync("bravo.nl");
         Assert.True(fixedBravo.Changed);
-        DnsEntry[] expected =
-        [
-            new("@", 3600, "A", "127.0.0.1"),
-            new("@", 86400, "MX", TransIpDnsFixer.ExpectedMxContent),
-            new("www", 86400, "CNAME", "@"),
-            new("home", 86400, "CNAME", "@"),
-            new("remote", 86400, "CNAME", "@"),
-            new("status", 86400, "CNAME", "@"),
-            new("@", 86400, "TXT", TransIpDnsFixer.ExpectedSpfContent),
-            new("_dmarc", 86400, "TXT", TransIpDnsFixer.ExpectedDmarcContent),
-        ];
+        DnsEntry[] expected = [LegacyDns[0], .. CompliantDns[1..]];
         Assert.Equal(Sorted(expected), Sorted(await client.GetTransIpDnsEntriesAsync("bravo.nl")));
 
         var compliant = await TransIpDnsFixer.FixDomainDnsAsync(Token, "alpha.nl");
