@@ -36,7 +36,7 @@ public static class TransIpStub
             domains[details.Name] = new StubDomain
             {
                 Details = details,
-                DnsEntries = node["dnsEntries"]?.Deserialize<List<DnsEntry>>() ?? [],
+                DnsEntries = node!["dnsEntries"]?.Deserialize<List<DnsEntry>>() ?? [],
                 SslCertificates = node["sslCertificates"]?.Deserialize<List<DomainSslCertificate>>() ?? []
             };
         }
