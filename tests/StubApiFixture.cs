@@ -29,6 +29,9 @@ public sealed class StubApiFixture : IAsyncLifetime
         new("@", 3600, "A", "127.0.0.1"),
         new("@", 3600, "MX", "10 mail.bravo.nl."),
         new("@", 3600, "TXT", "v=spf1 mx -all"),
+        new("@", 3600, "TXT", "v=spf1 a -all"),
+        new("_dmarc", 3600, "TXT", "v=DMARC1; p=none;"),
+        new("_dmarc", 3600, "TXT", "v=DMARC1; p=reject;"),
     ];
 
     public static readonly DomainSslCertificate Certificate = new(1001, "alpha.nl", Day(200), "active");

@@ -162,10 +162,11 @@ public static class TransIpDnsFixer
         }
 
         // 3. Fix SPF record (apex TXT)
-        var currentSpf = updatedEntries.FirstOrDefault(e =>
+        var currentSpfs = updatedEntries.Where(e =>
             string.Equals(e.Type, "TXT", StringComparison.OrdinalIgnoreCase) &&
             (string.IsNullOrWhiteSpace(e.Name) || string.Equals(e.Name, "@", StringComparison.OrdinalIgnoreCase)) &&
-            e.Content.StartsWith("v=spf1", StringComparison.OrdinalIgnoreCase));
+            e.Content.StartsWith("v=spf1", StringComparison.OrdinalIgnoreCase)).ToList();
+        var currentSpf = currentSpfs.FirstOrDefault();
 
         if (currentSpf is null)
         {
@@ -178,23 +179,24 @@ public static class TransIpDnsFixer
             actions.Add($"Added Google SPF TXT record: '@' TXT 86400 '{ExpectedSpfContent}'");
             changed = true;
         }
-        else if (!string.Equals(currentSpf.Content.Trim(), ExpectedSpfContent, StringComparison.Ordinal))
+        else if (currentSpfs.Count > 1 || !string.Equals(currentSpf.Content.Trim(), ExpectedSpfContent, StringComparison.Ordinal))
         {
-            updatedEntries.Remove(currentSpf);
+            updatedEntries.RemoveAll(currentSpfs.Contains);
             var fixedSpf = currentSpf with
             {
                 Content = ExpectedSpfContent,
                 Expire = 86400
             };
             updatedEntries.Add(fixedSpf);
-            actions.Add($"Updated SPF TXT record from '{currentSpf.Content}' to '{ExpectedSpfContent}'");
+            actions.Add($"Updated SPF TXT record from '{string.Join("', '", currentSpfs.Select(e => e.Content))}' to '{ExpectedSpfContent}'");
             changed = true;
         }
 
         // 4. Fix DMARC record (_dmarc TXT)
-        var currentDmarc = updatedEntries.FirstOrDefault(e =>
+        var currentDmarcs = updatedEntries.Where(e =>
             string.Equals(e.Type, "TXT", StringComparison.OrdinalIgnoreCase) &&
-            string.Equals(e.Name, "_dmarc", StringComparison.OrdinalIgnoreCase));
+            string.Equals(e.Name, "_dmarc", StringComparison.OrdinalIgnoreCase)).ToList();
+        var currentDmarc = currentDmarcs.FirstOrDefault();
 
         if (currentDmarc is null)
         {
@@ -207,16 +209,16 @@ public static class TransIpDnsFixer
             actions.Add($"Added DMARC TXT record: '_dmarc' TXT 86400 '{ExpectedDmarcContent}'");
             changed = true;
         }
-        else if (!string.Equals(currentDmarc.Content.Trim(), ExpectedDmarcContent, StringComparison.Ordinal))
+        else if (currentDmarcs.Count > 1 || !string.Equals(currentDmarc.Content.Trim(), ExpectedDmarcContent, StringComparison.Ordinal))
         {
-            updatedEntries.Remove(currentDmarc);
+            updatedEntries.RemoveAll(currentDmarcs.Contains);
             var fixedDmarc = currentDmarc with
             {
                 Content = ExpectedDmarcContent,
                 Expire = 86400
             };
             updatedEntries.Add(fixedDmarc);
-            actions.Add($"Updated DMARC TXT record from '{currentDmarc.Content}' to '{ExpectedDmarcContent}'");
+            actions.Add($"Updated DMARC TXT record from '{string.Join("', '", currentDmarcs.Select(e => e.Content))}' to '{ExpectedDmarcContent}'");
             changed = true;
         }
 
