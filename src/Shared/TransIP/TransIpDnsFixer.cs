@@ -82,14 +82,14 @@ public static class TransIpDnsFixer
         bool changed = false;
 
         // 1. MX Records
-        var currentMxs = currentEntries.Where(e => string.Equals(e.Type, "MX", StringComparison.OrdinalIgnoreCase)).ToList();
+        var currentMxs = currentEntries.Where(e => string.Equals(e.Type, DnsRecordType.MX, StringComparison.OrdinalIgnoreCase)).ToList();
         var validGoogleMx = currentMxs.FirstOrDefault(e =>
             (string.Equals(e.Name, "@", StringComparison.OrdinalIgnoreCase) || string.IsNullOrWhiteSpace(e.Name)) &&
             string.Equals(e.Content.Trim(), ExpectedMxContent, StringComparison.OrdinalIgnoreCase));
 
         foreach (var entry in currentEntries)
         {
-            if (string.Equals(entry.Type, "MX", StringComparison.OrdinalIgnoreCase))
+            if (string.Equals(entry.Type, DnsRecordType.MX, StringComparison.OrdinalIgnoreCase))
             {
                 // If no valid Google MX exists, remove ALL existing MXs because they are non-standard/legacy
                 if (validGoogleMx is null)
@@ -114,7 +114,7 @@ public static class TransIpDnsFixer
                         }
                     }
                     // Only add one of the valid Google MX records if they are exact duplicates
-                    if (!updatedEntries.Any(e => string.Equals(e.Type, "MX", StringComparison.OrdinalIgnoreCase)))
+                    if (!updatedEntries.Any(e => string.Equals(e.Type, DnsRecordType.MX, StringComparison.OrdinalIgnoreCase)))
                     {
                         updatedEntries.Add(entry);
                     }
@@ -131,7 +131,7 @@ public static class TransIpDnsFixer
             var newMx = new DnsEntry(
                 Name: "@",
                 Expire: 86400,
-                Type: "MX",
+                Type: DnsRecordType.MX,
                 Content: ExpectedMxContent);
             updatedEntries.Add(newMx);
             actions.Add($"Added Google MX record: '@' MX 86400 '{ExpectedMxContent}'");
@@ -143,8 +143,8 @@ public static class TransIpDnsFixer
         foreach (var nameToCheck in namesToCheck)
         {
             bool hasRecord = updatedEntries.Any(e =>
-                (string.Equals(e.Type, "A", StringComparison.OrdinalIgnoreCase) || 
-                 string.Equals(e.Type, "CNAME", StringComparison.OrdinalIgnoreCase)) &&
+                (string.Equals(e.Type, DnsRecordType.A, StringComparison.OrdinalIgnoreCase) || 
+                 string.Equals(e.Type, DnsRecordType.CNAME, StringComparison.OrdinalIgnoreCase)) &&
                 (string.Equals(e.Name, nameToCheck, StringComparison.OrdinalIgnoreCase) || 
                  string.IsNullOrWhiteSpace(e.Name)));
 
@@ -153,7 +153,7 @@ public static class TransIpDnsFixer
                 var newCname = new DnsEntry(
                     Name: nameToCheck,
                     Expire: 86400,
-                    Type: "CNAME",
+                    Type: DnsRecordType.CNAME,
                     Content: "@");
                 updatedEntries.Add(newCname);
                 actions.Add($"Added {nameToCheck.ToUpper()} CNAME record: '{nameToCheck}' CNAME 86400 '@'");
@@ -163,7 +163,7 @@ public static class TransIpDnsFixer
 
         // 3. Fix SPF record (apex TXT)
         var currentSpfs = updatedEntries.Where(e =>
-            string.Equals(e.Type, "TXT", StringComparison.OrdinalIgnoreCase) &&
+            string.Equals(e.Type, DnsRecordType.TXT, StringComparison.OrdinalIgnoreCase) &&
             (string.IsNullOrWhiteSpace(e.Name) || string.Equals(e.Name, "@", StringComparison.OrdinalIgnoreCase)) &&
             e.Content.StartsWith("v=spf1", StringComparison.OrdinalIgnoreCase)).ToList();
         var currentSpf = currentSpfs.FirstOrDefault();
@@ -173,7 +173,7 @@ public static class TransIpDnsFixer
             var newSpf = new DnsEntry(
                 Name: "@",
                 Expire: 86400,
-                Type: "TXT",
+                Type: DnsRecordType.TXT,
                 Content: ExpectedSpfContent);
             updatedEntries.Add(newSpf);
             actions.Add($"Added Google SPF TXT record: '@' TXT 86400 '{ExpectedSpfContent}'");
@@ -194,7 +194,7 @@ public static class TransIpDnsFixer
 
         // 4. Fix DMARC record (_dmarc TXT)
         var currentDmarcs = updatedEntries.Where(e =>
-            string.Equals(e.Type, "TXT", StringComparison.OrdinalIgnoreCase) &&
+            string.Equals(e.Type, DnsRecordType.TXT, StringComparison.OrdinalIgnoreCase) &&
             string.Equals(e.Name, "_dmarc", StringComparison.OrdinalIgnoreCase)).ToList();
         var currentDmarc = currentDmarcs.FirstOrDefault();
 
@@ -203,7 +203,7 @@ public static class TransIpDnsFixer
             var newDmarc = new DnsEntry(
                 Name: "_dmarc",
                 Expire: 86400,
-                Type: "TXT",
+                Type: DnsRecordType.TXT,
                 Content: ExpectedDmarcContent);
             updatedEntries.Add(newDmarc);
             actions.Add($"Added DMARC TXT record: '_dmarc' TXT 86400 '{ExpectedDmarcContent}'");
